@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Client.Views.Internal;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Folders;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Folders;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.ManicTimeGrammar;
+using Finkit.ManicTime.Shared.Time;
+using Finkit.ManicTime.Shared.Timelines;
+using Finkit.ManicTime.Shared.Watchers;
+using static ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineView;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+public class ExchangeCalendarDayViewLoader : IDayViewLoader
+{
+    private readonly ITimelineEntityFactory timelineEntityFactory;
+    private readonly Office365Credentials credentials;
+    private readonly Office365CalendarService office365CalenderService;
+    private readonly IPE iIpe;
+    private readonly GlobalAppSettings globalAppSettings;
+
+    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    {
+        this.timelineEntityFactory = timelineEntityFactory;
+        this.credentials = credentials;
+        this.office365CalenderService = office365CalenderService;
+        this.iIpe = iIpe;
+        this.globalAppSettings = globalAppSettings;
+    }
+
+    public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+    {
+        ThreadHelper.QueueUserWorkItem(Load);
+
+        void Load()
+        {
+            Dictionary<Timeline, DayViewLoadResult> dataResult = null;
+            Exception exceptionResult = null;
+
+            try
+            {
+                // Create default group for activities
+                Func<Group> getDefaultGroup = () => timelineEntityFactory.Create<Group>(timelinesWithTimestamps.First().Key);
+
+                // Create fetched activity
+                Func<Activity> createActivityFunc = () => timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.First().Key);
+
+                // fetched activities
+                var sortedTasks = office365CalenderService.GetActivitiesAsync(timelinesWithTimestamps.First().Key, credentials, iIpe, globalAppSettings, fromLocalTime.ToTimeInt(), toLocalTime.ToTimeInt(), createActivityFunc).Result.ToArray();
+                dataResult = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) new DayViewLoadResult(sortedTasks, new Folder[] { }, null ));
+            }
+            catch (Exception ex)
+            {
+                exceptionResult = ex;
+            }
+
+            onLoadComplete(dataResult, exceptionResult);
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using Microsoft.Identity.Client;
+
+using System;
+using System.Linq;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar;
+
+/// <summary> Credentials for Office 365 </summary>
+public class Office365Credentials
+{
+	internal DateTimeOffset ValidUntilUtc { get; private set; }
+
+	internal string AccessToken { get; private set; }
+
+	internal string Email { get; private set; }
+
+	internal byte[] SerializedTokenCache { get; private set; }
+
+	internal string SerializedTokenCacheFormat { get; private set; }
+
+	public Office365Credentials(DateTimeOffset validUntilUtc, string accessToken, string email, byte[] serializedTokenCache)
+	{
+		ValidUntilUtc            = validUntilUtc;
+		AccessToken              = accessToken;
+		Email                    = email;
+		SerializedTokenCache     = serializedTokenCache;
+	}
+
+	public Office365Credentials()
+	{
+	}
+
+	public void SetGlobalCredentials(AuthenticationResult authResult, byte[] serializedTokenCache, string serializedTokenCacheFormat)
+	{
+		ValidUntilUtc = authResult.ExpiresOn.ToUniversalTime();
+		Email         = authResult.Account.Username;
+		AccessToken   = authResult.AccessToken;
+		SerializedTokenCacheFormat = serializedTokenCacheFormat;
+		SerializedTokenCache     = serializedTokenCache;
+	}
+
+	public void SetGlobalCredentialsFromTimelineOptions(ExchangeCalendarTimeline timeline)
+	{
+		try
+		{
+			ValidUntilUtc = DateTimeOffset.Parse(timeline.ValidUntilUtc);
+		}
+		catch (FormatException)
+		{
+			ValidUntilUtc = DateTimeOffset.MinValue;
+		}
+		AccessToken = timeline.AccessToken;
+		int[] serializedTokenCache = timeline.SerializedTokenCache;
+		SerializedTokenCache    = serializedTokenCache.Select(p => (byte)p).ToArray();
+		SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
+	}
+}

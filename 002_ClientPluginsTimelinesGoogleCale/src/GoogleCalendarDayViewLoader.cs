@@ -1,0 +1,62 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Folders;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Helpers;
+
+
+namespace ClientPlugins.Timelines.GoogleCalendar
+{
+	public class GoogleCalendarDayViewLoader : IDayViewLoader
+	{
+		private readonly ITimelineEntityFactory _timelineEntityFactory;
+		private readonly GoogleCalendarImporter _googleCalendarImporter;
+
+
+		public GoogleCalendarDayViewLoader(
+			ITimelineEntityFactory timelineEntityFactory,
+			GoogleCalendarImporter googleCalendarImporter)
+		{
+			_timelineEntityFactory = timelineEntityFactory;
+			_googleCalendarImporter = googleCalendarImporter;
+		}
+
+
+		public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps,
+			DateTime fromLocalTime, DateTime toLocalTime,
+			Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+		{
+			ThreadHelper.QueueUserWorkItem(() =>
+			{
+				try
+				{
+					foreach (Timeline timeline in timelinesWithTimestamps.Keys)
+					{
+						try
+						{
+							onLoadComplete(new[] { timeline }.ToDictionary(a => a, a =>
+								new DayViewLoadResult(_googleCalendarImporter.GetEvents(((GoogleCalendarTimeline)a).TimelineKey,
+										() => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline),
+										((GoogleCalendarTimeline)a).CalendarsToShow, fromLocalTime, toLocalTime),
+									new Folder[] { }, null)), null);
+						}
+						catch (Exception e)
+						{
+							onLoadComplete(new[] { timeline }.ToDictionary(a => a,
+								a => (DayViewLoadResult)null), e);
+						}
+					}
+				}
+				catch (Exception e)
+				{
+					onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), e);
+				}
+			});
+		}
+	}
+}

@@ -1,0 +1,254 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Common.Win32.COM;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Logging;
+using Oblatix.ManicTime.Shared.Reporting.ActivityReport;
+
+namespace ClientPlugins.Timelines.OutlookCalendar
+{
+    public static class OutlookCalendarImporter
+    {
+        private const int OlAppointmentItem = 1;
+        private const int OlFolderCalendar = 9;
+
+        public static Activity[] GetEvents(List<OutlookCalendar> outlookCalendars, bool useCategories, Func<Group> getNewGroup, Func<Activity> getNewActivity, DateTime from, DateTime to, TimeSpan dayStartShift)
+        {
+            Group group;
+            object outlook = null;
+            try
+            {
+                try
+                {
+                    outlook = MarshalEx.GetActiveObject("Outlook.Application");
+                }
+                catch (FileNotFoundException ex)
+                {
+                    if (!ex.Message.Contains("is not registered"))
+                    {
+                        throw;
+                    }
+
+                    ApplicationLog.WriteError(ex);
+                    outlook = MarshalEx.GetActiveObject("Outlook.Application");
+                }
+            }
+            catch (COMException ex)
+            {
+                ApplicationLog.WriteError(ex);
+                var typeOutlook = Type.GetTypeFromProgID("Outlook.Application");
+                outlook = Activator.CreateInstance(typeOutlook);
+            }
+            try
+            {
+                var mp = GetPropertyValue(outlook, "Session", BindingFlags.GetProperty);
+                var activities = new List<Activity>();
+                var outlookGroups = new OutlookGroups();
+
+                var nameSpace = GetPropertyValue(outlook, "GetNamespace", BindingFlags.InvokeMethod, "MAPI");
+
+                // ReSharper disable once EmptyGeneralCatchClause
+                try
+                {
+                    var outlookCategories = (IEnumerable)GetPropertyValue(nameSpace, "Categories", BindingFlags.GetProperty);
+                    foreach (var category in outlookCategories)
+                    {
+                        group = getNewGroup();
+                        group.DisplayName = GetPropertyValue(category, "Name", BindingFlags.GetProperty).ToString();
+                        group.DisplayKey = group.DisplayName;
+                        group.Color = OutlookGroups.MapOutlookColorToColor((int)GetPropertyValue(category, "Color", BindingFlags.GetProperty));
+                        group.SourceId = group.DisplayName;
+                        outlookGroups.Add(group);
+                    }
+                    Marshal.ReleaseComObject(outlookCategories);
+                }
+                catch (COMException)
+                {
+                }
+
+                const string sortFilter = "[Start] <= '{0}' AND [End] >= '{1}'";
+                var filter = string.Format(sortFilter, to.ToString("yyyy-MM-dd HH:mm"), from.ToString("yyyy-MM-dd HH:mm"));
+                foreach (var outlookCalendar in outlookCalendars)
+                {
+                    var calendarFolder = outlookCalendar.OutlookCalendarId == null ? GetPropertyValue(nameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, OlFolderCalendar) : GetPropertyValue(mp, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
+                    var event2 = GetPropertyValue(calendarFolder, "Items", BindingFlags.GetProperty);
+                    group = getNewGroup();
+                    group.Color = outlookCalendar.Color;
+                    group.DisplayName = outlookCalendar.Name;
+                    group.DisplayKey = group.DisplayName;
+                    group.SourceId = outlookCalendar.OutlookCalendarId;
+                    outlookGroups.SetDefaultGroup(group);
+
+                    GetPropertyValue(event2, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
+                    GetPropertyValue(event2, "IncludeRecurrences", BindingFlags.SetProperty, true);
+                    var restrictedItems = GetPropertyValue(event2, "Restrict", BindingFlags.InvokeMethod, filter);
+                    var calEvent = GetPropertyValue(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
+                    var dictionary = new Dictionary<string, Group>();
+
+                    while (calEvent != null)
+                    {
+                        DateTime startDate = (DateTime)GetPropertyValue(calEvent, "StartUTC", BindingFlags.GetProperty);
+                        DateTime endDate = (DateTime)GetPropertyValue(calEvent, "EndUTC", BindingFlags.GetProperty);
+                        var isAllDayEvent = (bool)GetPropertyValue(calEvent, "AllDayEvent", BindingFlags.GetProperty);
+
+                        //activity in interval?
+                        if (!isAllDayEvent && startDate <= to && endDate >= from && startDate < endDate
+                            ||
+                            isAllDayEvent
+                            && startDate.FromUnshiftedDateTime() <= from.AsStartDate(dayStartShift))
+                        {
+                            //activity in interval
+                            var subject = GetPropertyValue(calEvent, "Subject", BindingFlags.GetProperty).ToString();
+                            var organizer = GetPropertyValue(calEvent, "Organizer", BindingFlags.GetProperty).ToString();
+                            var location = GetPropertyValue(calEvent, "Location", BindingFlags.GetProperty).ToString();
+                            var actualGlobalAppointmentId = GetPropertyValue(calEvent, "GlobalAppointmentID", BindingFlags.GetProperty).ToString();
+                            var body = GetPropertyValue(calEvent, "Body", BindingFlags.GetProperty).ToString();
+
+                            var activity = getNewActivity();
+                            activity.SourceId = actualGlobalAppointmentId;
+                            activity.DisplayName = subject + (string.IsNullOrEmpty(location) ? "" : $" @ {location}");
+                            var categoriesGiven = GetPropertyValue(calEvent, "Categories", BindingFlags.GetProperty).ToString();
+                            if (useCategories)
+                            {
+                                activity.Group = outlookGroups.GetGroup(categoriesGiven);
+                            }
+                            else
+                            {
+                                string title = subject;
+                                if (!dictionary.ContainsKey(title.ToLower()))
+                                {
+                                    var group2 = getNewGroup();
+                                    group2.DisplayName = title;
+                                    group2.DisplayKey = group2.DisplayName;
+                                    group2.Color = RandomColorGenerator.GetRandomColor(title);
+                                    group2.SourceId = title;
+                                    dictionary.Add(title.ToLower(), group2);
+                                }
+
+                                activity.Group = dictionary[title.ToLower()];
+                            }
+
+                            string bodyText = string.IsNullOrEmpty(organizer) == false || string.IsNullOrEmpty(body) == false ? (!string.IsNullOrEmpty(organizer) ? (!string.IsNullOrEmpty(body) ? organizer + Environment.NewLine + body : organizer) : body) : "";
+                            activity.TooltipDescription = bodyText;
+                            string source = bodyText;
+                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, source);
+                            activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, source);
+
+                            if (isAllDayEvent)
+                            {
+                                activity.StartTime = from;
+                                activity.EndTime = to;
+                                activity.IsActive = false;
+                            }
+                            else
+                            {
+                                activity.StartTime = from > startDate ? from : startDate;
+                                activity.EndTime = to < endDate ? to : endDate;
+                            }
+
+                            activities.Add(activity);
+                        }
+                        Marshal.ReleaseComObject(calEvent);
+                        calEvent = GetPropertyValue(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
+                    }
+                    Marshal.ReleaseComObject(event2);
+                    Marshal.ReleaseComObject(calendarFolder);
+                }
+                Marshal.ReleaseComObject(nameSpace);
+                Marshal.ReleaseComObject(mp);
+                return activities.ToArray();
+            }
+            finally
+            {
+                if (outlook != null)
+                {
+                    Marshal.ReleaseComObject(outlook);
+                }
+            }
+        }
+
+        public static List<OutlookCalendarFolder> GetAllCalendarFolders()
+        {
+            object outlook = null;
+            try
+            {
+                var typeOutlook = Type.GetTypeFromProgID("Outlook.Application");
+                if (typeOutlook == null)
+                {
+                    throw new InvalidOperationException("Microsoft Outlook was not found. Check if Motlook is functioning properly.");
+                }
+                outlook = Activator.CreateInstance(typeOutlook);
+                var mp = GetPropertyValue(outlook, "Session", BindingFlags.GetProperty);
+                var folders = GetPropertyValue(mp, "Folders", BindingFlags.GetProperty);
+
+                var listOfCalendars = new List<OutlookCalendarFolder>();
+                AddChildFolders(listOfCalendars, "", folders, 0);
+
+                Marshal.ReleaseComObject(mp);
+                Marshal.ReleaseComObject(folders);
+
+                return listOfCalendars;
+            }
+            finally
+            {
+                if (outlook != null)
+                {
+                    Marshal.ReleaseComObject(outlook);
+                }
+            }
+        }
+
+        private static void AddChildFolders(List<OutlookCalendarFolder> list, string parrentKey, object allFolders, int level)
+        {
+            var folder = GetPropertyValue(allFolders, "GetFirst", BindingFlags.InvokeMethod);
+            while (folder != null)
+            {
+                try
+                {
+                    var folderType = GetPropertyValue(folder, "DefaultItemType", BindingFlags.GetProperty);
+                    var name = GetPropertyValue(folder, "Name", BindingFlags.GetProperty);
+                    if ((int)folderType == OlAppointmentItem)
+                    {
+                        var id = GetPropertyValue(folder, "EntryId", BindingFlags.GetProperty);
+
+                        list.Add(new OutlookCalendarFolder()
+                        {
+                            Name = string.IsNullOrEmpty(parrentKey) ? name.ToString() : $"{parrentKey}/{name}",
+                            Id = id.ToString()
+                        });
+                    }
+
+                    var folders = GetPropertyValue(folder, "Folders", BindingFlags.GetProperty);
+                    if ((int)folderType == OlAppointmentItem || level <= 1)
+                    {
+                        AddChildFolders(list, string.IsNullOrEmpty(parrentKey) ? name.ToString() : $"{parrentKey}/{name}", folders, level + 1);
+                    }
+                    Marshal.ReleaseComObject(folders);
+                }
+                catch (Exception e)
+                {
+                    ApplicationLog.WriteError(e);
+                }
+                finally
+                {
+                    Marshal.ReleaseComObject(folder);
+                    folder = GetPropertyValue(allFolders, "GetNext", BindingFlags.InvokeMethod);
+                }
+            }
+        }
+
+        private static object GetPropertyValue(object obj, string propertyName, BindingFlags bindingFlags, params object[] args)
+        {
+            return obj.GetType().InvokeMember(propertyName, bindingFlags, null, obj, args);
+        }
+    }
+}
