@@ -39,7 +39,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         // Create fetched activity
         Func<Activity> createActivityFunc = () => timelineEntityFactory.Create<Activity>(timeline);
         
-        foreach (var activity in office365CalenderService.GetActivitiesAsync(timeline, credentials, iIpe, globalAppSettings, startDate, endDate, createActivityFunc).Result.OrderBy(a => a.EndTime))
+        foreach (var activity in office365CalenderService.GetActivitiesAsync(timeline, credentials, iIpe, globalAppSettings, startDate, endDate, createActivityFunc, getDefaultGroup).Result.OrderBy(a => a.EndTime))
         {
             yield return activity;
         }

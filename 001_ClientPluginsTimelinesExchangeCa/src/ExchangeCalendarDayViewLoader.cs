@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views.DayView;
-using Finkit.ManicTime.Client.Views.Internal;
 using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
@@ -11,12 +10,9 @@ using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
-using Finkit.ManicTime.Shared.Folders;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Time;
-using Finkit.ManicTime.Shared.Timelines;
-using Finkit.ManicTime.Shared.Watchers;
 using static ClientPlugins.Timelines.ExchangeCalendar.Wizard.AddExchangeCalendarSourceTimelineView;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar;
@@ -56,7 +52,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                 Func<Activity> createActivityFunc = () => timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.First().Key);
 
                 // fetched activities
-                var sortedTasks = office365CalenderService.GetActivitiesAsync(timelinesWithTimestamps.First().Key, credentials, iIpe, globalAppSettings, fromLocalTime.ToTimeInt(), toLocalTime.ToTimeInt(), createActivityFunc).Result.ToArray();
+                var sortedTasks = office365CalenderService.GetActivitiesAsync(timelinesWithTimestamps.First().Key, credentials, iIpe, globalAppSettings, fromLocalTime.ToTimeInt(), toLocalTime.ToTimeInt(), createActivityFunc, getDefaultGroup).Result.ToArray();
                 dataResult = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) new DayViewLoadResult(sortedTasks, new Folder[] { }, null ));
             }
             catch (Exception ex)

@@ -1,17 +1,11 @@
 using System.Collections.Concurrent;
-using Finkit.ManicTime.Client.ClientInfrastructure.Utils.Ado;
-using Finkit.ManicTime.Client.Services.ActivityFetching.Importers;
-using Finkit.ManicTime.Client.Utils;
 using Finkit.ManicTime.Common;
-using Finkit.ManicTime.Common.Settings;
-using Finkit.ManicTime.Common.Utils;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Helpers;
 using Finkit.ManicTime.Shared.Reporting.ActivityReport;
-using Finkit.ManicTime.Shared.Wizards.TimelineEditor;
 using Exchange365WS;
 using ManicTime.Office365Calendar;
 using ManicTime.Office365Calendar.Models;

@@ -1,13 +1,9 @@
 using Finkit.ManicTime.Client;
-using Finkit.ManicTime.Client.ActivityTimelines;
-using Finkit.ManicTime.Client.Utils;
 using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Plugins.Timelines.Utils;
 using Finkit.ManicTime.Shared;
-using Finkit.ManicTime.Shared.DistractionInsights;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using Finkit.ManicTime.Plugins.Groups;

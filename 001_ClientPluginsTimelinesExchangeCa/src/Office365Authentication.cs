@@ -25,9 +25,9 @@ public class Office365Authentication
 
 	public async Task AuthenticateAsync(CancellationToken cancellationToken)
 	{
-		IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create(AddExchangeCalendarSourceTimelineView.GraphClientId)
+		IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
 		                                                                                 .WithAuthority(AadAuthorityAudience.AzureAdMultipleOrgs)
-		                                                                                 .WithRedirectUri(AddExchangeCalendarSourceTimelineView.GraphClientRedirectUri)
+		                                                                                 .WithRedirectUri(AuthenticationConstants.ReplyUri)
 		                                                                                 .Build();
 		publicClientApplication.UserTokenCache.SetAfterAccess(AfterAccessNotification);
 		AuthenticationResult authResult = await publicClientApplication.AcquireTokenInteractive(AuthenticationConstants.GraphScopes).ExecuteAsync(cancellationToken);
@@ -76,8 +76,8 @@ public class Office365Authentication
 		{
 			try
 			{
-				IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create(AddExchangeCalendarSourceTimelineView.GraphClientId)
-				                                                                                 .WithRedirectUri(AddExchangeCalendarSourceTimelineView.GraphClientRedirectUri)
+				IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
+				                                                                                 .WithRedirectUri(AuthenticationConstants.ReplyUri)
 				                                                                                 .Build();
 				IEnumerable<IAccount> accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
 				publicClientApplication.UserTokenCache.SetBeforeAccess(LoadFromCache);

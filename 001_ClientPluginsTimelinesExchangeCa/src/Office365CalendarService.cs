@@ -6,6 +6,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Main.Logic;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.Office365Calendar;
@@ -51,6 +56,25 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     yield return item;
                 }
             }
+        }
+
+        /// <summary>The timeline's events, day by day from day <paramref name="from"/> to day <paramref name="to"/>.</summary>
+        public Task<Activity[]> GetActivitiesAsync(Timeline timeline, Office365Credentials credentials, IPE ipe,
+            GlobalAppSettings globalAppSettings, int from, int to, Func<Activity> createActivity, Func<Group> getDefaultGroup)
+        {
+            var calendarTimeline = (ExchangeCalendarTimeline)timeline;
+            if (calendarTimeline.AccessToken != null)
+            {
+                credentials.SetGlobalCredentialsFromTimelineOptions(calendarTimeline);
+            }
+
+            TimeSpan dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
+            return Task.Run(() => Enumerable.Range(from, to - from + 1)
+                .SelectMany(day => ExchangeCalendarImporter.GetEvents(calendarTimeline, getDefaultGroup, createActivity,
+                    WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
+                    WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
+                    this, ipe.Decrypt, dayStartShift))
+                .ToArray());
         }
 
         public async Task<Office365Calendar[]> GetCalendars(ExchangeCalendarTimeline timeline = null)

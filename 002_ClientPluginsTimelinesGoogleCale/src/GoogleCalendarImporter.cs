@@ -29,10 +29,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                 var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShift();
 
                 var group = createGroup();
-                group.DisplayKey = group.DisplayName;
                 group.SourceId = calendarEventGroup.Id;
                 group.Color = calendarEventGroup.Color;
                 group.DisplayName = calendarEventGroup.Title;
+                group.DisplayKey = group.DisplayName;
 
                 return calendarEventGroup.CalendarEvents
                     .Where(g => 

@@ -1,3 +1,6 @@
+using System;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -11,6 +14,27 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public const string SourceTypeName = "ManicTime/GoogleCalendar";
         public const string TimelineTypeName = "ManicTime/GoogleCalendar";
         private const string PluginName = "ManicTime.Plugin.GoogleCalendar.Name";
+        public const string ClientId = "YOUR_CLIENT_ID_HERE";
+        public const string ClientSecret = "YOUR_CLIENT_SECRET_HERE";
+        public const string ApplicationName = "Google Calendar timeline plug-in";
+
+        public GoogleCalendarPlugin(
+            ITranslator translator,
+            ISourceTypeRegistry sourceTypeRegistry,
+            GoogleCalendarDayViewLoader loader,
+            Func<AddGoogleCalendarTimelineViewModel> createAddGoogleCalendarTimelineViewModel,
+            GoogleCalendarActivityFetcher googleCalendarActivityFetcher)
+        {
+            sourceTypeRegistry.RegisterSourceType(new SourceType(SourceTypeName, () => translator.GetTranslation(PluginName), 0)
+                .WithHelpTopic(WebTopics.HelpAddGoogleTimeline)
+                .WithGetDescription(() => translator.GetTranslation("ManicTime.Plugin.GoogleCalendar.Description")));
+
+            sourceTypeRegistry.RegisterActivityFetcher(SourceTypeName, googleCalendarActivityFetcher);
+
+            sourceTypeRegistry.RegisterAddTimelineViewModelFactory(SourceTypeName, createAddGoogleCalendarTimelineViewModel);
+
+            sourceTypeRegistry.RegisterDayViewLoader(SourceTypeName, loader);
+        }
 
         [TimelineType(SourceTypeName)]
         public TimelineType GetGoogleCalendarTimelineType(ITranslator translator)

@@ -1,3 +1,5 @@
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,10 +17,11 @@ public class GoogleCalendarPluginServiceConfigurator : IServiceConfigurator
 
     public void ConfigureServices(IServiceCollection services)
     {
-        services.AddSingleton(new GoogleCalendarService(pluginContext.ContentDir));
+        services.AddSingleton(provider => new GoogleCalendarService(pluginContext.ContentDir, provider.GetRequiredService<GlobalAppSettings>()));
         services.AddSingleton<GoogleCalendarImporter>();
 
         services.AddSingleton<GoogleCalendarDayViewLoader>();
         services.AddSingleton<GoogleCalendarActivityFetcher>();
+        services.AddTransient<AddGoogleCalendarTimelineViewModel>();
     }
 }

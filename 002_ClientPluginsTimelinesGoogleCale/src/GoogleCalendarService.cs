@@ -8,6 +8,7 @@ using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
+using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
 using ManicTime.GoogleCalendar;
 using CalendarListItem = ClientPlugins.Timelines.GoogleCalendar.Wizard.GoogleCalendarListItem;
@@ -21,6 +22,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private readonly FileDataStore _dataStore;
         private readonly string _clienSecret;
         private readonly string _clientId;
+        private readonly GlobalAppSettings _globalAppSettings;
 
         private IDictionary<string, ColorDefinition> _calendarColors;
         public IDictionary<string, ColorDefinition> CalendarColors
@@ -29,8 +31,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             set => _calendarColors = value;
         }
 
-        public GoogleCalendarService(string keyPath)
+        public GoogleCalendarService(string keyPath, GlobalAppSettings globalAppSettings)
         {
+            _globalAppSettings = globalAppSettings;
             _clienSecret = GoogleCalendarPlugin.ClientSecret;
             _clientId = GoogleCalendarPlugin.ClientId;
             _dataStore = new FileDataStore(keyPath, true);
@@ -87,6 +90,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return new CalendarService(new BaseClientService.Initializer
             {
                 HttpClientInitializer = credentials,
+                BaseUri = _globalAppSettings.GetSnapshot().Get<string>(AppSettingKeys.GoogleCalendarBaseUrl),
                 ApplicationName = GoogleCalendarPlugin.ApplicationName
             });
         }

@@ -1,3 +1,4 @@
+using ClientPlugins.Timelines.OutlookCalendar.Wizard;
 using ManicTime;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -7,5 +8,6 @@ public class OutlookCalendarPluginServiceConfigurator : IServiceConfigurator {
     public void ConfigureServices(IServiceCollection services) {
         services.AddSingleton<OutlookCalendarDayViewLoader>();
         services.AddSingleton<OutlookCalendarActivityFetcher>();
+        services.AddTransient<AddOutlookCalendarSourceTimelineViewModel>();
     }
 }

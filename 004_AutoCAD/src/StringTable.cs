@@ -37,7 +37,7 @@ internal sealed class StringTable
 
         private StringTableLoader()
         {
-            Stream stream = v.ep(Assembly.GetExecutingAssembly().GetManifestResourceStream(_decoder(0)));
+            Stream stream = PayloadDecoder.ReadPayload(Assembly.GetExecutingAssembly().GetManifestResourceStream(_decoder(0)));
             BinaryReader byteReader = new BinaryReader(stream);
             long length = stream.Length;
 

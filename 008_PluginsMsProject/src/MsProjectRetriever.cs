@@ -18,6 +18,8 @@ namespace Plugins.MsProject
 			return string.Equals(application.ProcessName, @"WINPROJ", StringComparison.InvariantCultureIgnoreCase) ;
 		}
 
+		protected override DocumentInfo GetDocumentInfo(ApplicationInfo application) => GetDocumentInfo();
+
 		private DocumentInfo GetDocumentInfo()
 		{
 

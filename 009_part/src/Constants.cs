@@ -26,7 +26,7 @@ internal class Constants
 
     public static Array Deserialize(byte[] data)
     {
-        Stream stream = ResourceStreams.ek(new MemoryStream(data));
+        Stream stream = PayloadDecoder.ReadPayload(new MemoryStream(data));
         try
         {
             return ResourceTables.ReadArray(stream);
@@ -66,7 +66,7 @@ internal class Constants
 
         private ResourceTables()
         {
-            Stream stream = ResourceStreams.ek(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameResolver()));
+            Stream stream = PayloadDecoder.ReadPayload(Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceNameResolver()));
             LoadTables(stream);
         }
 

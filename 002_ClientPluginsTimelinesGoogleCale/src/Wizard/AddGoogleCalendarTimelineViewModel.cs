@@ -5,14 +5,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using Google.Apis.Auth.OAuth2;
-using Oblatix.ManicTime.Client;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Client.Views;
+using Finkit.ManicTime.Client;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Views;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 {
@@ -230,9 +230,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
             else if (State.EditedTimeline == null)
             {
-                currentConnection = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.GoogleCalendarTimelineType, GoogleCalendarPlugin.GoogleCalendarTimelineAssembly);
+                currentConnection = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarPlugin.TimelineTypeName, GoogleCalendarPlugin.SourceTypeName);
                 currentConnection.TimelineKey = UserId;
-                currentConnection.SourceTypeName = GoogleCalendarPlugin.GoogleCalendarTimelineType;
+                currentConnection.SourceTypeName = GoogleCalendarPlugin.SourceTypeName;
                 currentConnection.SourceAddress = "";
             }
             else
