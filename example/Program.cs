@@ -56,7 +56,8 @@ switch (args.FirstOrDefault())
         }
         catch (Exception ex)
         {
-            Console.WriteLine($"error: {ex.GetType().Name}: {ex.GetBaseException().Message}");
+            for (var cause = ex; cause != null; cause = cause.InnerException)
+                Console.WriteLine($"error: {cause.GetType().Name}: {cause.Message}");
             return 1;
         }
 
