@@ -43,9 +43,9 @@ switch (args.FirstOrDefault())
 
     case "day" when args.Length == 4:
     case "fetch" when args.Length == 5:
-        var timeline = host.LoadTimeline(args[1], args[^1]);
         try
         {
+            var timeline = host.LoadTimeline(args[1], args[^1]);
             var activities = args[0] == "day"
                 ? host.LoadDay(timeline, DateTime.Parse(args[2], CultureInfo.InvariantCulture))
                 : host.Fetch(timeline, DateTime.Parse(args[2], CultureInfo.InvariantCulture), DateTime.Parse(args[3], CultureInfo.InvariantCulture));
