@@ -17,6 +17,7 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
 using Finkit.ManicTime.Shared.Logging;
 using Finkit.ManicTime.Shared.ManicTimeGrammar;
 using Finkit.ManicTime.Shared.Plugins;
@@ -205,11 +206,11 @@ namespace HostStandIn
         public Activity[] LoadDay(Timeline timeline, DateTime day)
         {
             var dayInt = day.ToTimeInt();
-            var shift = Settings.GetSnapshot().Get<TimeSpan?>(AppSettingKeys.DayStartShift) ?? TimeSpan.Zero;
+            TimeSpan shift = Settings.GetSnapshot().GetDayStartShift();
             var result = new TaskCompletionSource<Activity[]>();
             DayViewLoaders[timeline.SourceTypeName].BeginLoad(new Dictionary<Timeline, object> { [timeline] = timeline.Timestamp },
-                Finkit.ManicTime.Shared.DayStartShifting.WindowsDayStartShiftHelper.AsStartDateTime(dayInt, shift),
-                Finkit.ManicTime.Shared.DayStartShifting.WindowsDayStartShiftHelper.AsEndDateTime(dayInt, shift),
+                WindowsDayStartShiftHelper.AsStartDateTime(dayInt, shift),
+                WindowsDayStartShiftHelper.AsEndDateTime(dayInt, shift),
                 (loaded, error) =>
                 {
                     if (error != null) result.TrySetException(error);
