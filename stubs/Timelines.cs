@@ -160,13 +160,16 @@ namespace Finkit.ManicTime.Plugins.Timelines
         public IDictionary<string, object> Properties { get; } = new ConcurrentDictionary<string, object>();
 
         /// <summary>A property as set, or as read from the timeline's JSON.</summary>
-        public T GetPropertyValueOrDefault<T>(string key) => Properties.TryGetValue(key, out var value) switch
+        public T GetPropertyValueOrDefault<T>(string key)
         {
-            false => default,
-            _ when value is T typed => typed,
-            _ when value is JsonElement json => json.Deserialize<T>(),
-            _ => default
-        };
+            Properties.TryGetValue(key, out var value);
+            return value switch
+            {
+                T typed => typed,
+                JsonElement json => json.Deserialize<T>(),
+                _ => default
+            };
+        }
     }
 
     public interface ITimelineFactory
