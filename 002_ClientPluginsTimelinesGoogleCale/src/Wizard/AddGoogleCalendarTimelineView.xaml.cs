@@ -1,0 +1,8 @@
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.GoogleCalendar.Wizard;
+
+public partial class AddGoogleCalendarTimelineView : ViewControl
+{
+	public AddGoogleCalendarTimelineView() => InitializeComponent();
+}
