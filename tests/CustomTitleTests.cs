@@ -44,13 +44,15 @@ public sealed class CustomTitleTests : IDisposable
     public void Window_title_names_the_document_by_the_first_matching_rule_local_then_common()
     {
         WriteLocalRules("notepad\t^(.+) - Notepad$\t\t\t\t\t\t$1", "notepad\t^(.+)$\t\t\t\t\t\tsecond");
-        File.WriteAllLines(CommonRulesFile, ["winword\t^(?:(.+)\\.docx|(.+)\\.doc|(.+)) - Word$\t\t\t^(.+) - Word$\t\t$1"]);
+        File.WriteAllLines(CommonRulesFile, ["winword\t^(?:(.+)\\.docx|(.+)\\.doc|(.+)) - Word$\t\t\t^(.+) - Word$\t\t$1", "gedit\t^(.+) - gedit$\t\t\t^(.+)\\.txt - gedit$"]);
 
         var notepad = Ask("Notepad", "report.txt - Notepad");
         var word = Ask("winword", "plan.doc - Word");
+        var gedit = Ask("gedit", "notes.txt - gedit");
 
         Assert.Equal(("report.txt", "report.txt", "Document"), (notepad.DocumentGroupName, notepad.DocumentName, notepad.DocumentType));
         Assert.Equal(("plan", "plan.doc"), (word.DocumentGroupName, word.DocumentName));
+        Assert.Equal(("notes.txt", "notes"), (gedit.DocumentGroupName, gedit.DocumentName));
         Assert.Null(Ask("calc", "report.txt - Notepad"));
     }
 
