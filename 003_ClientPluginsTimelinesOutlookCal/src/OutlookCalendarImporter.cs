@@ -96,8 +96,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                     while (calEvent != null)
                     {
-                        DateTime startDate = (DateTime)GetPropertyValue(calEvent, "StartUTC", BindingFlags.GetProperty);
-                        DateTime endDate = (DateTime)GetPropertyValue(calEvent, "EndUTC", BindingFlags.GetProperty);
+                        DateTime startDate = ((DateTime)GetPropertyValue(calEvent, "StartUTC", BindingFlags.GetProperty)).ToLocalTime();
+                        DateTime endDate = ((DateTime)GetPropertyValue(calEvent, "EndUTC", BindingFlags.GetProperty)).ToLocalTime();
                         var isAllDayEvent = (bool)GetPropertyValue(calEvent, "AllDayEvent", BindingFlags.GetProperty);
 
                         //activity in interval?
@@ -160,6 +160,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(calEvent);
                         calEvent = GetPropertyValue(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(event2);
                     Marshal.ReleaseComObject(calendarFolder);
                 }
