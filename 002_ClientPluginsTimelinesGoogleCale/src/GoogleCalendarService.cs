@@ -63,14 +63,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             {
                 await LoadCalendarColors(timelineKey);
             }
-            var calendarService = await CreateGoogleCalendarService(timelineKey).ConfigureAwait(false);
+            using var calendarService = await CreateGoogleCalendarService(timelineKey).ConfigureAwait(false);
 
             return await GoogleApiService.GetCalendarEventsAsync(calendarService, from, to, calendarIds, CalendarColors).ConfigureAwait(false);
         }
 
         public async Task<CalendarListItem[]> GetCalendarList(string timelineKey)
         {
-            var calendarService = await CreateGoogleCalendarService(timelineKey).ConfigureAwait(false);
+            using var calendarService = await CreateGoogleCalendarService(timelineKey).ConfigureAwait(false);
             var calendarList = await GoogleApiService.GetCalendarListAsync(calendarService);
             
             return calendarList.Items.Select(CreateGoogleCalendarListItem).ToArray();
@@ -79,7 +79,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         private async Task LoadCalendarColors(string timelineKey)
         {
 
-            var calendarService = await CreateGoogleCalendarService(timelineKey).ConfigureAwait(false);
+            using var calendarService = await CreateGoogleCalendarService(timelineKey).ConfigureAwait(false);
             CalendarColors = await GoogleApiService.GetColorsAsync(calendarService);
         }
 

@@ -145,7 +145,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[WizardText.Name] : State.EditedTimeline.DisplayName;
 
-                await LoadCalendars();
+                try
+                {
+                    await LoadCalendars();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             connectionCommand.CanExecute = State.EditedTimeline == null;
@@ -153,6 +160,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void Connect()
         {
+            Error = null;
             IsRefreshing = true;
             ShowCancelButton = true;
             tokenSource = new CancellationTokenSource();
@@ -172,13 +180,16 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 IsRefreshing = false;
                 tokenSource = null;
             }
-            try
+            if (credential != null)
             {
-                await LoadCalendars();
-            }
-            catch (Exception ex)
-            {
-                Error = ex;
+                try
+                {
+                    await LoadCalendars();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
             OnPropertyChanged(nameof(ConnectionSuccessful));
             ConnectionStatusVisible = true;
@@ -244,7 +255,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             currentConnection.UpdateInterval = TimeSpan.FromMinutes(30);
 
             // get checked ids of checked calendars to show
-            var calendarIds = CalendarList.Where(calendarListItem => calendarListItem.IsChecked).Select(x => x.Id).ToArray();
+            var calendarIds = (CalendarList ?? []).Where(calendarListItem => calendarListItem.IsChecked).Select(x => x.Id).ToArray();
 
             if (!calendarIds.Any())
             {
