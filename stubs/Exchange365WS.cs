@@ -66,5 +66,8 @@ namespace Exchange365WS
 
         public FindItemResponse FindItem(FindItemRequest request) =>
             throw new NotSupportedException($"The EWS client stand-in sends no request to {remoteAddress.Uri}");
+
+        public void Close() { }
+        public void Abort() { }
     }
 }

@@ -212,5 +212,6 @@ namespace Finkit.ManicTime.Plugins
     {
         public const string Email = "Email";
         public const string ExchangeUrl = "ExchangeUrl";
+        public const string Password = "Password";
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -104,11 +105,16 @@ public sealed class CalendarTests : IDisposable
     public void Office365_timeline_without_a_token_or_legacy_properties_reports_an_error()
     {
         var missing = Assert.ThrowsAny<Exception>(() => test.Host.LoadDay(Timeline(ExchangeCalendarLoaderPluginConstants.SourceTypeName, new { Color = 1 }), At("2026-12-18")));
-        var legacy = Assert.ThrowsAny<Exception>(() => test.Host.LoadDay(Timeline(ExchangeCalendarLoaderPluginConstants.SourceTypeName,
-            new { Email = "me@example.com", ExchangeUrl = "https://mail.example.com" }), At("2026-12-18")));
+        var legacyTimeline = (ExchangeCalendarTimeline)Timeline(ExchangeCalendarLoaderPluginConstants.SourceTypeName,
+            new { Email = "me@example.com", Password = "protected", ExchangeUrl = "https://mail.example.com" });
+        var legacy = Assert.ThrowsAny<Exception>(() => test.Host.LoadDay(legacyTimeline, At("2026-12-18")));
+        var decrypted = new List<string>();
+        Assert.ThrowsAny<Exception>(() => ExchangeCalendarImporter.GetEvents(legacyTimeline, null, null, At("2026-12-18"), At("2026-12-19"), null,
+            protectedValue => { decrypted.Add(protectedValue); return protectedValue; }, TimeSpan.Zero));
 
         Assert.Contains("doesn't contain any valid property", missing.GetBaseException().Message);
         Assert.IsType<NotSupportedException>(legacy.InnerException.InnerException);
+        Assert.Equal(["protected"], decrypted);
     }
 
     private Finkit.ManicTime.Plugins.Timelines.Timeline Google()

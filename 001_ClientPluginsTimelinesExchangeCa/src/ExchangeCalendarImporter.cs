@@ -24,7 +24,8 @@ public static class ExchangeCalendarImporter
         if (timeline.Properties.TryGetValue(StorageTimelineModel.Email, out var email) &&
             timeline.Properties.TryGetValue(StorageTimelineModel.ExchangeUrl, out var property))
         {
-            var items = ExchangeCalendarService.GetCalendarItems((string)property, decryptPassword((string)email),
+            var items = ExchangeCalendarService.GetCalendarItems((string)email,
+                decryptPassword(timeline.GetPropertyValueOrDefault<string>(StorageTimelineModel.Password)),
                 from.AddDays(-1), to.AddDays(1));
             return GetActivities(getNewActivity, getNewGroup, items.ToArray(), from, to, dayStartShift);
         }

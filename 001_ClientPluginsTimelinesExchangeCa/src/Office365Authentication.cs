@@ -79,10 +79,10 @@ public class Office365Authentication
 				IPublicClientApplication publicClientApplication = PublicClientApplicationBuilder.Create(AuthenticationConstants.ClientId)
 				                                                                                 .WithRedirectUri(AuthenticationConstants.ReplyUri)
 				                                                                                 .Build();
-				IEnumerable<IAccount> accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
 				publicClientApplication.UserTokenCache.SetBeforeAccess(LoadFromCache);
-				AuthenticationResult authResult = await publicClientApplication.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 				publicClientApplication.UserTokenCache.SetAfterAccess(AfterAccessNotification);
+				IEnumerable<IAccount> accounts = await publicClientApplication.GetAccountsAsync().ConfigureAwait(continueOnCapturedContext: false);
+				AuthenticationResult authResult = await publicClientApplication.AcquireTokenSilent(AuthenticationConstants.GraphScopes, accounts.FirstOrDefault()).ExecuteAsync();
 				_globalCredentials.SetGlobalCredentials(authResult, _serializedTokenCache, SerializedTokenCacheFormat);
 			}
 			catch (Exception ex)
@@ -94,6 +94,7 @@ public class Office365Authentication
 				else
 				{
 					ApplicationLog.WriteError(ex);
+					throw;
 				}
 			}
 		}

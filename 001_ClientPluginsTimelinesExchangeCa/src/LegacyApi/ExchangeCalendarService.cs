@@ -25,7 +25,17 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
             };
             calendarView.MaxEntriesReturned = ResourceArrays.GetInt(16);
             calendarView.MaxEntriesReturnedSpecified = ResourceArrays.GetInt(2) != 0;
-            return FindCalendarItems(exchangeServicePortTypeClient, calendarView);
+            try
+            {
+                var items = FindCalendarItems(exchangeServicePortTypeClient, calendarView);
+                exchangeServicePortTypeClient.Close();
+                return items;
+            }
+            catch
+            {
+                exchangeServicePortTypeClient.Abort();
+                throw;
+            }
         }
 
         private static IEnumerable<Exchange365WS.CalendarItemType> FindCalendarItems(global::Exchange365WS.ExchangeServicePortTypeClient client, global::Exchange365WS.CalendarViewType calendarView)
