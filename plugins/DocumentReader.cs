@@ -15,7 +15,7 @@ internal static class DocumentReader
 			.Select(cachedDoc => ReadCachedPdfArx(br))
 			.ToArray();
 
-		static DocumentRecord parse_cached_pdf_info(BinaryReader br)
+		static DocumentRecord ReadCachedPdfInfo(BinaryReader br)
 		{
 			var documentPath = br.ReadString();
 			var name = br.ReadString();
@@ -32,7 +32,7 @@ internal static class DocumentReader
 			reader.ReadInt64();
 			reader.ReadBoolean();
 
-			var data = parse_cached_pdf_info(reader);
+			var data = ReadCachedPdfInfo(reader);
 
 			return data;
 		}

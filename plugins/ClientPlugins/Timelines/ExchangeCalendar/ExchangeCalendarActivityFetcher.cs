@@ -18,16 +18,16 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
 {
     private readonly ITimelineEntityFactory timelineEntityFactory;
     private readonly Office365Credentials credentials;
-    private readonly Office365CalendarService office365CalenderService;
-    private readonly IPE iIpe;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE passwordEncryption;
     private readonly GlobalAppSettings globalAppSettings;
 
-    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordEncryption, GlobalAppSettings globalAppSettings)
     {
         this.timelineEntityFactory = timelineEntityFactory;
         this.credentials = credentials;
-        this.office365CalenderService = office365CalenderService;
-        this.iIpe = iIpe;
+        this.office365CalendarService = office365CalendarService;
+        this.passwordEncryption = passwordEncryption;
         this.globalAppSettings = globalAppSettings;
     }
 
@@ -39,7 +39,7 @@ public class ExchangeCalendarActivityFetcher : IActivityFetcher
         // Create fetched activity
         Func<Activity> createActivityFunc = () => timelineEntityFactory.Create<Activity>(timeline);
         
-        foreach (var activity in office365CalenderService.GetActivitiesAsync(timeline, credentials, iIpe, globalAppSettings, startDate, endDate, createActivityFunc, getDefaultGroup).Result.OrderBy(a => a.EndTime))
+        foreach (var activity in office365CalendarService.GetActivitiesAsync(timeline, credentials, passwordEncryption, globalAppSettings, startDate, endDate, createActivityFunc, getDefaultGroup).Result.OrderBy(a => a.EndTime))
         {
             yield return activity;
         }

@@ -21,16 +21,16 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 {
     private readonly ITimelineEntityFactory timelineEntityFactory;
     private readonly Office365Credentials credentials;
-    private readonly Office365CalendarService office365CalenderService;
-    private readonly IPE iIpe;
+    private readonly Office365CalendarService office365CalendarService;
+    private readonly IPE passwordEncryption;
     private readonly GlobalAppSettings globalAppSettings;
 
-    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+    public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE passwordEncryption, GlobalAppSettings globalAppSettings)
     {
         this.timelineEntityFactory = timelineEntityFactory;
         this.credentials = credentials;
-        this.office365CalenderService = office365CalenderService;
-        this.iIpe = iIpe;
+        this.office365CalendarService = office365CalendarService;
+        this.passwordEncryption = passwordEncryption;
         this.globalAppSettings = globalAppSettings;
     }
 
@@ -52,8 +52,8 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
                 Func<Activity> createActivityFunc = () => timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.First().Key);
 
                 // fetched activities
-                var sortedTasks = office365CalenderService.GetActivitiesAsync(timelinesWithTimestamps.First().Key, credentials, iIpe, globalAppSettings, fromLocalTime.ToTimeInt(), toLocalTime.ToTimeInt(), createActivityFunc, getDefaultGroup).Result.ToArray();
-                dataResult = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) new DayViewLoadResult(sortedTasks, new Folder[] { }, null ));
+                var activities = office365CalendarService.GetActivitiesAsync(timelinesWithTimestamps.First().Key, credentials, passwordEncryption, globalAppSettings, fromLocalTime.ToTimeInt(), toLocalTime.ToTimeInt(), createActivityFunc, getDefaultGroup).Result.ToArray();
+                dataResult = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) new DayViewLoadResult(activities, new Folder[] { }, null ));
             }
             catch (Exception ex)
             {

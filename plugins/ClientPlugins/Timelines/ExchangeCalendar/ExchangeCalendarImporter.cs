@@ -18,7 +18,7 @@ public static class ExchangeCalendarImporter
 {
     public static Activity[] GetEvents(ExchangeCalendarTimeline timeline, Func<Group> getNewGroup,
         Func<Activity> getNewActivity, DateTime from, DateTime to, 
-        Office365CalendarService office365CalenderService, 
+        Office365CalendarService office365CalendarService, 
         Func<string, string> decryptPassword, TimeSpan dayStartShift)
     {
         if (timeline.Properties.TryGetValue(StorageTimelineModel.Email, out var email) &&
@@ -32,11 +32,11 @@ public static class ExchangeCalendarImporter
 
         if (timeline.AccessToken != null)
         {
-            var calendarWithItemsTask = office365CalenderService
+            var calendarWithItemsTask = office365CalendarService
                 .GetSelectedCalendarsWithItems(from.AddDays(-1), to.AddDays(1), timeline)
                 .ToArrayAsync().AsTask();
 
-            var timeZoneInfo = office365CalenderService.GetTimezoneSetting(timeline).Result;
+            var timeZoneInfo = office365CalendarService.GetTimezoneSetting(timeline).Result;
 
             var calendarsWithItems = calendarWithItemsTask.Result;
             return GetActivities(
@@ -57,17 +57,17 @@ public static class ExchangeCalendarImporter
         CalendarWithItems[] calendarsWithItems, DateTime from, DateTime to, 
         TimeSpan dayStartShift, Office365TimeZone? timeZone, bool hasAllCalendarSelected)
     {
-        var mt3TimeZone = TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
+        var timeZoneInfo = TimeZoneInfo.FindSystemTimeZoneById(timeZone.TimeZone);
 
         var activities = new List<Activity>();
 
         for (var i = 0; i < calendarsWithItems.Length; i++)
         {
-            var calendarCategory = calendarsWithItems[i];
+            var calendarWithItems = calendarsWithItems[i];
             
-            var calendarGroup = hasAllCalendarSelected ? GetAllCategoryGroup(getNewGroup()) : GetGroup(getNewGroup(), calendarCategory.Calendar.Name, calendarCategory.Calendar.Color);
+            var calendarGroup = hasAllCalendarSelected ? GetAllCategoryGroup(getNewGroup()) : GetGroup(getNewGroup(), calendarWithItems.Calendar.Name, calendarWithItems.Calendar.Color);
             
-            var calendarItems = calendarCategory.Items;
+            var calendarItems = calendarWithItems.Items;
 
             foreach (var t in calendarItems)
             {
@@ -77,7 +77,7 @@ public static class ExchangeCalendarImporter
                 if (shouldSkip)
                     continue;
                 
-                var eventTime = CalendarItemService.GetTimes(t, mt3TimeZone, 
+                var eventTime = CalendarItemService.GetTimes(t, timeZoneInfo, 
                     from.GetShiftedTime(dayStartShift), to.GetShiftedTime(dayStartShift));
 
                 if (!t.IsAllDay && eventTime == null) continue;

@@ -59,7 +59,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>The timeline's events, day by day from day <paramref name="from"/> to day <paramref name="to"/>.</summary>
-        public Task<Activity[]> GetActivitiesAsync(Timeline timeline, Office365Credentials credentials, IPE ipe,
+        public Task<Activity[]> GetActivitiesAsync(Timeline timeline, Office365Credentials credentials, IPE passwordEncryption,
             GlobalAppSettings globalAppSettings, int from, int to, Func<Activity> createActivity, Func<Group> getDefaultGroup)
         {
             var calendarTimeline = (ExchangeCalendarTimeline)timeline;
@@ -73,7 +73,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 .SelectMany(day => ExchangeCalendarImporter.GetEvents(calendarTimeline, getDefaultGroup, createActivity,
                     WindowsDayStartShiftHelper.AsStartDateTime(day, dayStartShift),
                     WindowsDayStartShiftHelper.AsEndDateTime(day, dayStartShift),
-                    this, ipe.Decrypt, dayStartShift))
+                    this, passwordEncryption.Decrypt, dayStartShift))
                 .ToArray());
         }
 

@@ -20,7 +20,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
     public class GoogleCalendarService
     {
         private readonly FileDataStore _dataStore;
-        private readonly string _clienSecret;
+        private readonly string _clientSecret;
         private readonly string _clientId;
         private readonly GlobalAppSettings _globalAppSettings;
 
@@ -34,7 +34,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public GoogleCalendarService(string keyPath, GlobalAppSettings globalAppSettings)
         {
             _globalAppSettings = globalAppSettings;
-            _clienSecret = GoogleCalendarPlugin.ClientSecret;
+            _clientSecret = GoogleCalendarPlugin.ClientSecret;
             _clientId = GoogleCalendarPlugin.ClientId;
             _dataStore = new FileDataStore(keyPath, true);
         }
@@ -43,7 +43,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         {
             try
             {
-                var secrets = new ClientSecrets { ClientId = _clientId, ClientSecret = _clienSecret };
+                var secrets = new ClientSecrets { ClientId = _clientId, ClientSecret = _clientSecret };
                 string[] scopes = { CalendarService.Scope.CalendarReadonly };
 
                 return await GoogleWebAuthorizationBroker
@@ -101,15 +101,15 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             return Color.FromArgb(color.A, color.R, color.G, color.B);
         }
 
-        private GoogleCalendarListItem CreateGoogleCalendarListItem(CalendarListEntry cli)
+        private GoogleCalendarListItem CreateGoogleCalendarListItem(CalendarListEntry calendarListEntry)
         {
             return new GoogleCalendarListItem
             {
                 IsChecked = false,
-                Summary = cli.Summary,
-                Id = cli.Id,
-                Description = cli.Description,
-                BackgroundColor = new SolidColorBrush(ToMediaColor(cli.BackgroundColor.ToArgb()))
+                Summary = calendarListEntry.Summary,
+                Id = calendarListEntry.Id,
+                Description = calendarListEntry.Description,
+                BackgroundColor = new SolidColorBrush(ToMediaColor(calendarListEntry.BackgroundColor.ToArgb()))
             };
         }
     }

@@ -38,13 +38,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     {
                         try
                         {
-                            var timeln = (OutlookCalendarTimeline)timeline;
+                            var calendarTimeline = (OutlookCalendarTimeline)timeline;
                             onLoadComplete(
                                 new[] { timeline }.ToDictionary(g => g, g =>
                                     new DayViewLoadResult(
                                         OutlookCalendarImporter.GetEvents(
-                                            timeln.OutlookCalendars,
-                                            timeln.UseCategories,
+                                            calendarTimeline.OutlookCalendars,
+                                            calendarTimeline.UseCategories,
                                             () => _timelineEntityFactory.Create<Group>(timeline),
                                             () => _timelineEntityFactory.Create<Activity>(timeline),
                                             fromLocalTime,

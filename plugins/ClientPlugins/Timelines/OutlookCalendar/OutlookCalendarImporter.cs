@@ -50,7 +50,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
             try
             {
-                var mp = GetPropertyValue(outlook, "Session", BindingFlags.GetProperty);
+                var session = GetPropertyValue(outlook, "Session", BindingFlags.GetProperty);
                 var activities = new List<Activity>();
                 var outlookGroups = new OutlookGroups();
 
@@ -75,12 +75,12 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 {
                 }
 
-                const string sortFilter = "[Start] <= '{0}' AND [End] >= '{1}'";
-                var filter = string.Format(sortFilter, to.ToString("yyyy-MM-dd HH:mm"), from.ToString("yyyy-MM-dd HH:mm"));
+                const string filterFormat = "[Start] <= '{0}' AND [End] >= '{1}'";
+                var filter = string.Format(filterFormat, to.ToString("yyyy-MM-dd HH:mm"), from.ToString("yyyy-MM-dd HH:mm"));
                 foreach (var outlookCalendar in outlookCalendars)
                 {
-                    var calendarFolder = outlookCalendar.OutlookCalendarId == null ? GetPropertyValue(nameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, OlFolderCalendar) : GetPropertyValue(mp, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
-                    var event2 = GetPropertyValue(calendarFolder, "Items", BindingFlags.GetProperty);
+                    var calendarFolder = outlookCalendar.OutlookCalendarId == null ? GetPropertyValue(nameSpace, "GetDefaultFolder", BindingFlags.InvokeMethod, OlFolderCalendar) : GetPropertyValue(session, "GetFolderFromID", BindingFlags.InvokeMethod, outlookCalendar.OutlookCalendarId);
+                    var calendarItems = GetPropertyValue(calendarFolder, "Items", BindingFlags.GetProperty);
                     group = getNewGroup();
                     group.Color = outlookCalendar.Color;
                     group.DisplayName = outlookCalendar.Name;
@@ -88,11 +88,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     group.SourceId = outlookCalendar.OutlookCalendarId;
                     outlookGroups.SetDefaultGroup(group);
 
-                    GetPropertyValue(event2, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
-                    GetPropertyValue(event2, "IncludeRecurrences", BindingFlags.SetProperty, true);
-                    var restrictedItems = GetPropertyValue(event2, "Restrict", BindingFlags.InvokeMethod, filter);
+                    GetPropertyValue(calendarItems, "Sort", BindingFlags.InvokeMethod, "[Start]", false);
+                    GetPropertyValue(calendarItems, "IncludeRecurrences", BindingFlags.SetProperty, true);
+                    var restrictedItems = GetPropertyValue(calendarItems, "Restrict", BindingFlags.InvokeMethod, filter);
                     var calEvent = GetPropertyValue(restrictedItems, "GetFirst", BindingFlags.InvokeMethod);
-                    var dictionary = new Dictionary<string, Group>();
+                    var groupsBySubject = new Dictionary<string, Group>();
 
                     while (calEvent != null)
                     {
@@ -124,17 +124,17 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                             else
                             {
                                 string title = subject;
-                                if (!dictionary.ContainsKey(title.ToLower()))
+                                if (!groupsBySubject.ContainsKey(title.ToLower()))
                                 {
-                                    var group2 = getNewGroup();
-                                    group2.DisplayName = title;
-                                    group2.DisplayKey = group2.DisplayName;
-                                    group2.Color = RandomColorGenerator.GetRandomColor(title);
-                                    group2.SourceId = title;
-                                    dictionary.Add(title.ToLower(), group2);
+                                    var subjectGroup = getNewGroup();
+                                    subjectGroup.DisplayName = title;
+                                    subjectGroup.DisplayKey = subjectGroup.DisplayName;
+                                    subjectGroup.Color = RandomColorGenerator.GetRandomColor(title);
+                                    subjectGroup.SourceId = title;
+                                    groupsBySubject.Add(title.ToLower(), subjectGroup);
                                 }
 
-                                activity.Group = dictionary[title.ToLower()];
+                                activity.Group = groupsBySubject[title.ToLower()];
                             }
 
                             string bodyText = string.IsNullOrEmpty(organizer) == false || string.IsNullOrEmpty(body) == false ? (!string.IsNullOrEmpty(organizer) ? (!string.IsNullOrEmpty(body) ? organizer + Environment.NewLine + body : organizer) : body) : "";
@@ -161,11 +161,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         calEvent = GetPropertyValue(restrictedItems, "GetNext", BindingFlags.InvokeMethod);
                     }
                     Marshal.ReleaseComObject(restrictedItems);
-                    Marshal.ReleaseComObject(event2);
+                    Marshal.ReleaseComObject(calendarItems);
                     Marshal.ReleaseComObject(calendarFolder);
                 }
                 Marshal.ReleaseComObject(nameSpace);
-                Marshal.ReleaseComObject(mp);
+                Marshal.ReleaseComObject(session);
                 return activities.ToArray();
             }
             finally
@@ -188,13 +188,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     throw new InvalidOperationException("Microsoft Outlook was not found. Check if Motlook is functioning properly.");
                 }
                 outlook = Activator.CreateInstance(typeOutlook);
-                var mp = GetPropertyValue(outlook, "Session", BindingFlags.GetProperty);
-                var folders = GetPropertyValue(mp, "Folders", BindingFlags.GetProperty);
+                var session = GetPropertyValue(outlook, "Session", BindingFlags.GetProperty);
+                var folders = GetPropertyValue(session, "Folders", BindingFlags.GetProperty);
 
                 var listOfCalendars = new List<OutlookCalendarFolder>();
                 AddChildFolders(listOfCalendars, "", folders, 0);
 
-                Marshal.ReleaseComObject(mp);
+                Marshal.ReleaseComObject(session);
                 Marshal.ReleaseComObject(folders);
 
                 return listOfCalendars;
@@ -208,7 +208,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             }
         }
 
-        private static void AddChildFolders(List<OutlookCalendarFolder> list, string parrentKey, object allFolders, int level)
+        private static void AddChildFolders(List<OutlookCalendarFolder> list, string parentKey, object allFolders, int level)
         {
             var folder = GetPropertyValue(allFolders, "GetFirst", BindingFlags.InvokeMethod);
             while (folder != null)
@@ -223,7 +223,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                         list.Add(new OutlookCalendarFolder()
                         {
-                            Name = string.IsNullOrEmpty(parrentKey) ? name.ToString() : $"{parrentKey}/{name}",
+                            Name = string.IsNullOrEmpty(parentKey) ? name.ToString() : $"{parentKey}/{name}",
                             Id = id.ToString()
                         });
                     }
@@ -231,7 +231,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     var folders = GetPropertyValue(folder, "Folders", BindingFlags.GetProperty);
                     if ((int)folderType == OlAppointmentItem || level <= 1)
                     {
-                        AddChildFolders(list, string.IsNullOrEmpty(parrentKey) ? name.ToString() : $"{parrentKey}/{name}", folders, level + 1);
+                        AddChildFolders(list, string.IsNullOrEmpty(parentKey) ? name.ToString() : $"{parentKey}/{name}", folders, level + 1);
                     }
                     Marshal.ReleaseComObject(folders);
                 }

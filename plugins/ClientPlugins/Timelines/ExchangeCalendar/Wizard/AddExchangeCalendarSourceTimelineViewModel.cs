@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private readonly ITimelineFactory timelineFactory;
         private readonly Office365Authentication authentication;
         private readonly Office365Credentials credentials;
-        private readonly Office365CalendarService office365CalenderService;
+        private readonly Office365CalendarService office365CalendarService;
 
         private bool isEditMode;
         private DelegateCommand testConnectionCommand;
@@ -169,12 +169,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         #region Constructor
 
-        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalenderService)
+        public AddExchangeCalendarSourceTimelineViewModel(ITimelineFactory timelineFactory, Office365Credentials credentials, Office365Authentication authentication, Office365CalendarService office365CalendarService)
         {
             this.timelineFactory = timelineFactory;
             this.credentials = credentials;
             this.authentication = authentication;
-            this.office365CalenderService = office365CalenderService;
+            this.office365CalendarService = office365CalendarService;
             Name = Translation.Current["OfficeCalendarTimelineSettingsPageName"];
             Title = Translation.Current["OfficeCalendarTimelineSettingsPageName"];
             UpdateInterval = "45";
@@ -199,11 +199,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                     ? Translation.Current["NewTimelineEditor"]
                     : State.EditedTimeline.DisplayName;
 
-                var calenderTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
+                var calendarTimeline = (ExchangeCalendarTimeline)State.EditedTimeline;
 
-                if (calenderTimeline.AccessToken != null)
+                if (calendarTimeline.AccessToken != null)
                 {
-                    credentials.SetGlobalCredentialsFromTimelineOptions(calenderTimeline);
+                    credentials.SetGlobalCredentialsFromTimelineOptions(calendarTimeline);
                 }
 
                 UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString(CultureInfo.InvariantCulture);
@@ -250,7 +250,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         private async Task LoadCalendars()
         {
             var timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
-            CalendarList = await office365CalenderService.GetCalendarViewModelItems();
+            CalendarList = await office365CalendarService.GetCalendarViewModelItems();
             if (timeline != null && timeline.SelectedCalendars != null)
             {
                 EnumerableHelper.Each(CalendarList, a =>
