@@ -35,7 +35,7 @@ internal class Constants
         {
             if (stream != null)
             {
-                ((IDisposable)stream).Dispose();
+                stream.Dispose();
             }
         }
     }

@@ -32,9 +32,7 @@ internal static class DocumentReader
 			reader.ReadInt64();
 			reader.ReadBoolean();
 
-			var data = ReadCachedPdfInfo(reader);
-
-			return data;
+			return ReadCachedPdfInfo(reader);
 		}
 	}
 }

@@ -53,7 +53,7 @@ public class ExchangeCalendarDayViewLoader : IDayViewLoader
 
                 // fetched activities
                 var activities = office365CalendarService.GetActivitiesAsync(timelinesWithTimestamps.First().Key, credentials, passwordEncryption, globalAppSettings, fromLocalTime.ToTimeInt(), toLocalTime.ToTimeInt(), createActivityFunc, getDefaultGroup).Result.ToArray();
-                dataResult = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult) new DayViewLoadResult(activities, new Folder[] { }, null ));
+                dataResult = timelinesWithTimestamps.Keys.ToDictionary(a => a, a => new DayViewLoadResult(activities, new Folder[] { }, null ));
             }
             catch (Exception ex)
             {

@@ -67,9 +67,7 @@ public static class ExchangeCalendarImporter
             
             var calendarGroup = hasAllCalendarSelected ? GetAllCategoryGroup(getNewGroup()) : GetGroup(getNewGroup(), calendarWithItems.Calendar.Name, calendarWithItems.Calendar.Color);
             
-            var calendarItems = calendarWithItems.Items;
-
-            foreach (var t in calendarItems)
+            foreach (var t in calendarWithItems.Items)
             {
                 bool shouldSkip = t.IsAllDay &&
                                   from.GetShiftedTime(dayStartShift) != t.Start.DateTime;

@@ -80,8 +80,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<Office365Calendar[]> GetCalendars(ExchangeCalendarTimeline timeline = null)
         {
             await AuthenticateAsync(timeline).ConfigureAwait(false);
-            var calendars = await _office365Api.GetCalendars(_office365Credentials.AccessToken).ConfigureAwait(false);
-            return calendars;
+            return await _office365Api.GetCalendars(_office365Credentials.AccessToken).ConfigureAwait(false);
         }
 
         public async Task<Office365CalendarViewModelItem[]> GetCalendarViewModelItems()
@@ -101,8 +100,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         public async Task<Office365TimeZone> GetTimezoneSetting(ExchangeCalendarTimeline timeline = null)
         {
             await AuthenticateAsync(timeline).ConfigureAwait(false);
-            var calendarTimeZoneSetting = await _office365Api.GetCalendarTimeZoneSetting(_office365Credentials.AccessToken).ConfigureAwait(false);
-            return calendarTimeZoneSetting;
+            return await _office365Api.GetCalendarTimeZoneSetting(_office365Credentials.AccessToken).ConfigureAwait(false);
         }
 
         private async Task AuthenticateAsync(ExchangeCalendarTimeline timeline, CancellationToken ct = default)

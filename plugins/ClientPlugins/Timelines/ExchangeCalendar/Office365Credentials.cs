@@ -50,8 +50,7 @@ public class Office365Credentials
 			ValidUntilUtc = DateTimeOffset.MinValue;
 		}
 		AccessToken = timeline.AccessToken;
-		int[] serializedTokenCache = timeline.SerializedTokenCache;
-		SerializedTokenCache    = serializedTokenCache.Select(p => (byte)p).ToArray();
+		SerializedTokenCache    = timeline.SerializedTokenCache.Select(p => (byte)p).ToArray();
 		SerializedTokenCacheFormat = timeline.SerializedTokenCacheFormat;
 	}
 }

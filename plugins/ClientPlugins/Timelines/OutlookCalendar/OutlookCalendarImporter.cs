@@ -139,9 +139,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                             string bodyText = string.IsNullOrEmpty(organizer) == false || string.IsNullOrEmpty(body) == false ? (!string.IsNullOrEmpty(organizer) ? (!string.IsNullOrEmpty(body) ? organizer + Environment.NewLine + body : organizer) : body) : "";
                             activity.TooltipDescription = bodyText;
-                            string source = bodyText;
-                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, source);
-                            activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, source);
+                            activity.DetailsDescription = ActivityReportActivityDisplayExtensions.GetPluginDetailsDescription(activity.DisplayName, bodyText);
+                            activity.TooltipDescription = ActivityReportActivityDisplayExtensions.GetPluginTooltipDescription(activity.DisplayName, bodyText);
 
                             if (isAllDayEvent)
                             {

@@ -51,23 +51,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi
                 BaseShape = (Exchange365WS.DefaultShapeNamesType)ResourceArrays.GetInt(8)
             };
             findItem.Traversal = (Exchange365WS.ItemQueryTraversalType)ResourceArrays.GetInt(3);
-            findItem.Item = (Exchange365WS.BasePagingType)calendarView;
+            findItem.Item = calendarView;
 
             Exchange365WS.FindItemResponse response = client.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, (Exchange365WS.DateTimePrecisionType)ResourceArrays.GetInt(3), null, findItem));
 
-            if (((Exchange365WS.BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[ResourceArrays.GetInt(3)].ResponseClass != Exchange365WS.ResponseClassType.Success)
+            if (response.FindItemResponse1.ResponseMessages.Items[ResourceArrays.GetInt(3)].ResponseClass != Exchange365WS.ResponseClassType.Success)
             {
                 throw new Exception(string.Format(StringResources.GetString(19383),
-                    ((Exchange365WS.BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[ResourceArrays.GetInt(3)].ResponseCode,
-                    ((Exchange365WS.BaseResponseMessageType)response.FindItemResponse1).ResponseMessages.Items[ResourceArrays.GetInt(3)].MessageText));
+                    response.FindItemResponse1.ResponseMessages.Items[ResourceArrays.GetInt(3)].ResponseCode,
+                    response.FindItemResponse1.ResponseMessages.Items[ResourceArrays.GetInt(3)].MessageText));
             }
 
-            var items = (Exchange365WS.ArrayOfRealItemsType)((Exchange365WS.FindItemResponseMessageType)((Exchange365WS.BaseResponseMessageType)response.FindItemResponse1)
+            var items = (Exchange365WS.ArrayOfRealItemsType)((Exchange365WS.FindItemResponseMessageType)response.FindItemResponse1
                 .ResponseMessages.Items[ResourceArrays.GetInt(3)]).RootFolder.Item;
             if (items.Items == null)
             {
-                IEnumerable<Exchange365WS.CalendarItemType> result = new Exchange365WS.CalendarItemType[ResourceArrays.GetInt(3)];
-                return result;
+                return new Exchange365WS.CalendarItemType[ResourceArrays.GetInt(3)];
             }
 
             return items.Items.Cast<Exchange365WS.CalendarItemType>();

@@ -296,8 +296,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
 
         private bool EnableTestConnection()
         {
-            var canExecute = testConnectionCommand.CanExecute = true;
-            return canExecute;
+            return testConnectionCommand.CanExecute = true;
         }
 
         private int GetTimelineColor()
@@ -327,7 +326,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 timeline.DisplayName = string.IsNullOrEmpty(Title)
                     ? Translation.Current[StringResources.GetString(19866)]
                     : Title;
-                timeline.UpdateInterval = TimeSpan.FromSeconds((long)(string.IsNullOrEmpty(UpdateInterval) ? ResourceArrays.GetInt(15) : int.Parse(UpdateInterval)));
+                timeline.UpdateInterval = TimeSpan.FromSeconds(string.IsNullOrEmpty(UpdateInterval) ? ResourceArrays.GetInt(15) : int.Parse(UpdateInterval));
                 timeline.AccessToken = credentials.AccessToken;
                 timeline.ValidUntilUtc = SharedDateTimeHelper.FormatIso8601(credentials.ValidUntilUtc);
                 timeline.Color = GetTimelineColor();
